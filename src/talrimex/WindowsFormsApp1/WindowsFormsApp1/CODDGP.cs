@@ -36,7 +36,7 @@ namespace WindowsFormsApp1
         private async void Form1_Load(object sender, EventArgs e)
         {
             string dir = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
-            Directory.CreateDirectory(dir + "\\CAREPLAN");
+            Directory.CreateDirectory(Path.Combine(dir, "CAREPLAN"));
             FormBorderStyle = FormBorderStyle.FixedDialog;
             updatemsi();
             try
@@ -96,8 +96,8 @@ namespace WindowsFormsApp1
         private void versionchanger(string oldpath,string newpath)
         {
 
-            string path = @"C:\coddgpwebview\coddgpwebview\" + oldpath;
-            string path2 = @"C:\coddgpwebview\coddgpwebview\" + newpath;
+            string path = Path.Combine(@"C:\coddgpwebview\coddgpwebview", oldpath);
+            string path2 = Path.Combine(@"C:\coddgpwebview\coddgpwebview", newpath);
             // Move the file.
             System.IO.File.Move(path, path2);
          
@@ -108,11 +108,11 @@ namespace WindowsFormsApp1
             try
             {
                 
-                string mydoc = @"C:\coddgpwebview\coddgpwebview\coddgp-console.zip";
+                string mydoc = Path.Combine(@"C:\coddgpwebview\coddgpwebview", "coddgp-console.zip");
                 if (System.IO.File.Exists(mydoc))
                 {
                     Console.WriteLine("file exists");
-                    System.IO.Directory.Delete(@"C:\coddgpwebview\coddgpwebview\coddgp-console", true);
+                    System.IO.Directory.Delete(Path.Combine(@"C:\coddgpwebview\coddgpwebview", "coddgp-console"), true);
                     ZipFile.ExtractToDirectory(mydoc, @"C:\coddgpwebview\coddgpwebview");
                 }
             }
@@ -124,7 +124,7 @@ namespace WindowsFormsApp1
 
         private void updatemsi()
         {
-            string[] files = Directory.GetFiles(@"C:\coddgpwebview\coddgpwebview\");
+            string[] files = Directory.GetFiles(@"C:\coddgpwebview\coddgpwebview");
 
             foreach (string file in files)
             {
@@ -139,7 +139,7 @@ namespace WindowsFormsApp1
                     {
                         using (System.Net.WebClient Client = new System.Net.WebClient())
                         {
-                            Client.DownloadFile("https://updates.portal.example/download/coddgp-console.zip", @"C:\coddgpwebview\coddgpwebview\coddgp-console.zip");
+                            Client.DownloadFile("https://updates.portal.example/download/coddgp-console.zip", Path.Combine(@"C:\coddgpwebview\coddgpwebview", "coddgp-console.zip"));
 
                         }
                         removeandextract();
@@ -251,7 +251,7 @@ namespace WindowsFormsApp1
         public void deletefiles()
         {
             
-            string path = Environment.GetFolderPath(Environment.SpecialFolder.Desktop) + "\\CAREPLAN\\";
+            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "CAREPLAN");
             string[] filearr = Directory.GetFiles(path);
 
             foreach (var filecount in filearr)
@@ -285,24 +285,24 @@ namespace WindowsFormsApp1
         public void downloaddoc(string url)
         {
             string file = "https://docs.portal.example/" + url;
-            string local = Environment.GetFolderPath(Environment.SpecialFolder.Desktop) + "\\\\CAREPLAN";
+            string local = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "CAREPLAN");
 
             using (System.Net.WebClient Client = new System.Net.WebClient())
             {
                 
-                Client.DownloadFile(file, local + "\\" + url);
+                Client.DownloadFile(file, Path.Combine(local, url));
 
             }
         }
         public void downloaddoc2(string url)
         {
             string file = "https://docs.portal.example/" + url;
-            string local = Environment.GetFolderPath(Environment.SpecialFolder.Desktop) + "\\\\CAREPLAN";
+            string local = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "CAREPLAN");
 
             using (System.Net.WebClient Client = new System.Net.WebClient())
             {
 
-                Client.DownloadFile(file, local + "\\" + url);
+                Client.DownloadFile(file, Path.Combine(local, url));
 
             }
         }
