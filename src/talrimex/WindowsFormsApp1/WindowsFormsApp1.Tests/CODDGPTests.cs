@@ -13,6 +13,7 @@ namespace WindowsFormsApp1.Tests
     public class CODDGPTests : IDisposable
     {
         const string InstallFolder = @"C:\coddgpwebview\coddgpwebview";
+        readonly string site = Environment.GetEnvironmentVariable("PORTAL_SITE");
         readonly string careplan = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "CAREPLAN");
         readonly bool installFolderExisted = Directory.Exists(InstallFolder);
         readonly List<string> created = new List<string>();
@@ -31,6 +32,7 @@ namespace WindowsFormsApp1.Tests
                 if (Directory.Exists(path)) Directory.Delete(path, true); else File.Delete(path);
             if (!installFolderExisted)
                 Directory.Delete(InstallFolder, true);
+            Properties.Settings.Default.Reset();
         }
 
         CODDGP Start()
@@ -41,6 +43,34 @@ namespace WindowsFormsApp1.Tests
         }
 
         WebView2 Browser => form.Controls.OfType<WebView2>().Single();
+
+        string Page => Browser.Controls.OfType<TextBox>().Single(box => box.Multiline).Text;
+
+        // Runs the window's messages until the condition holds, or 20 seconds have passed.
+        static void Pump(Func<bool> done)
+        {
+            var until = DateTime.Now.AddSeconds(20);
+            while (!done() && DateTime.Now < until)
+            {
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+        }
+
+        // Puts a page on the portal stand-in: host/path under its site folder, removed with the host's folder.
+        string Serve(string hostAndPath, string text)
+        {
+            Write(Path.Combine(site, hostAndPath), text);
+            created.Add(Path.Combine(site, hostAndPath.Split('/')[0]));
+            return text;
+        }
+
+        void Open(string address, string expectedText)
+        {
+            Browser.CoreWebView2.Navigate(address);
+            Pump(() => Page.Contains(expectedText));
+            Assert.Contains(expectedText, Page);
+        }
 
         string Write(string path, string text)
         {
@@ -71,6 +101,61 @@ namespace WindowsFormsApp1.Tests
             Start();
             Assert.False(File.Exists(yesterday));
             Assert.True(File.Exists(today));
+        }
+    
+        [Fact]
+        public void StartShowsPortalHomeOrTheSavedSession()
+        {
+            string home = Serve("apps.portal.example/index.html", "Care portal home");
+            Start();
+            Pump(() => Page.Contains(home));
+            Assert.Contains(home, Page);
+            form.Dispose();
+
+            Properties.Settings.Default.SessionUrls = "https://apps.portal.example/login/saved";
+            Start();
+            Assert.Equal(new Uri("https://apps.portal.example/login/saved"), Browser.Source);
+        }
+
+        [Fact]
+        public void LoginPageThatLoadsIsSavedAsSession()
+        {
+            Serve("apps.portal.example/login/index.html", "Sign in");
+            string user = Serve("apps.portal.example/login/test-user", "Signed in");
+            Start();
+            Open("https://apps.portal.example/login/", "Sign in");
+            Open("https://apps.portal.example/login/missing", "404");
+            Assert.Equal("", Properties.Settings.Default.SessionUrls);
+
+            Open("https://apps.portal.example/login/test-user", user);
+            Properties.Settings.Default.Reload();
+            Assert.Equal("https://apps.portal.example/login/test-user", Properties.Settings.Default.SessionUrls);
+        }
+
+        [Fact]
+        public void LogoutClearsSessionAndGoesHome()
+        {
+            string home = Serve("apps.portal.example/index.html", "Care portal home");
+            Serve("apps.portal.example/logutandroid", "Signed out");
+            Properties.Settings.Default.SessionUrls = "https://apps.portal.example/login/test-user";
+            Properties.Settings.Default.Save();
+            Start();
+            Browser.CoreWebView2.Navigate("https://apps.portal.example/logutandroid");
+            Pump(() => Page.Contains(home));
+            Assert.Equal(new Uri("https://apps.portal.example/"), Browser.Source);
+            Properties.Settings.Default.Reload();
+            Assert.Equal("", Properties.Settings.Default.SessionUrls);
+        }
+
+        [Fact]
+        public void PlainHttpIsCancelledOnceAPageHasLoaded()
+        {
+            string home = Serve("apps.portal.example/index.html", "Care portal home");
+            Start();
+            Pump(() => Page.Contains(home));
+            Browser.CoreWebView2.Navigate("http://apps.portal.example/plain");
+            Assert.Equal(new Uri("https://apps.portal.example/"), Browser.Source);
+            Assert.Contains(home, Page);
         }
     }
 }
