@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
@@ -156,6 +157,44 @@ namespace WindowsFormsApp1.Tests
             Browser.CoreWebView2.Navigate("http://apps.portal.example/plain");
             Assert.Equal(new Uri("https://apps.portal.example/"), Browser.Source);
             Assert.Contains(home, Page);
+        }
+    
+        [Fact]
+        public void StartUpdatesConsoleOnlyWhenServerVersionDiffers()
+        {
+            Write(Path.Combine(InstallFolder, "1.pellelin"), "");
+            Write(Path.Combine(InstallFolder, "coddgp-console", "old.txt"), "old console");
+            created.AddRange(new[] { "2.pellelin", "coddgp-console", "coddgp-console.zip" }.Select(name => Path.Combine(InstallFolder, name)));
+            Serve("updates.portal.example/download/version.txt", "2");
+            string console = Serve("updates.portal.example/coddgp-console/new.txt", "new console");
+            ZipFile.CreateFromDirectory(Path.Combine(site, "updates.portal.example", "coddgp-console"), Path.Combine(site, "updates.portal.example", "download", "coddgp-console.zip"), CompressionLevel.Fastest, true);
+            Start();
+            Assert.True(File.Exists(Path.Combine(InstallFolder, "2.pellelin")));
+            Assert.False(File.Exists(Path.Combine(InstallFolder, "1.pellelin")));
+            Assert.Equal(console, File.ReadAllText(Path.Combine(InstallFolder, "coddgp-console", "new.txt")));
+            Assert.False(File.Exists(Path.Combine(InstallFolder, "coddgp-console", "old.txt")));
+            form.Dispose();
+
+            File.Delete(Path.Combine(InstallFolder, "coddgp-console.zip"));
+            Start();
+            Assert.False(File.Exists(Path.Combine(InstallFolder, "coddgp-console.zip")));
+            Assert.True(File.Exists(Path.Combine(InstallFolder, "coddgp-console", "new.txt")));
+        }
+
+        [Fact]
+        public void CarePlanDocumentPageSavesTheDocumentToCarePlanFolder()
+        {
+            Serve("apps.portal.example/careplan", "Care plan");
+            Serve("docs.portal.example/test-plan", "not a document");
+            string document = Serve("docs.portal.example/test-plan.doc", "Care plan 1: morning visit");
+            created.Add(Path.Combine(careplan, "test-plan"));
+            created.Add(Path.Combine(careplan, "test-plan.doc"));
+            Start();
+            Open("https://apps.portal.example/careplan?l=test-plan&t=1", "Care plan");
+            Assert.False(File.Exists(Path.Combine(careplan, "test-plan")));
+
+            Open("https://apps.portal.example/careplan?l=test-plan.doc&t=42", "Care plan");
+            Assert.Equal(document, File.ReadAllText(Path.Combine(careplan, "test-plan.doc")));
         }
     }
 }
