@@ -36,11 +36,10 @@ namespace WindowsFormsApp1.Tests
             Properties.Settings.Default.Reset();
         }
 
-        CODDGP Start()
+        void Start()
         {
             form = new CODDGP();
             form.Show();
-            return form;
         }
 
         WebView2 Browser => form.Controls.OfType<WebView2>().Single();
