@@ -102,7 +102,7 @@ namespace WindowsFormsApp1.Tests
             Assert.False(File.Exists(yesterday));
             Assert.True(File.Exists(today));
         }
-    
+
         [Fact]
         public void StartShowsPortalHomeOrTheSavedSession()
         {
@@ -157,7 +157,7 @@ namespace WindowsFormsApp1.Tests
             Assert.Equal(new Uri("https://apps.portal.example/"), Browser.Source);
             Assert.Contains(home, Page);
         }
-    
+
         [Fact]
         public void StartUpdatesConsoleOnlyWhenServerVersionDiffers()
         {
