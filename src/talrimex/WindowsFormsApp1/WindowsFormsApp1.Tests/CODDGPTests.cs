@@ -18,7 +18,20 @@ namespace WindowsFormsApp1.Tests
         readonly string careplan = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "CAREPLAN");
         readonly bool installFolderExisted = Directory.Exists(InstallFolder);
         readonly List<string> created = new List<string>();
+        ErrorRecordingContext context;
         CODDGP form;
+
+        // Application.Run's context, keeping what an async void handler throws (on Windows, an error dialog or a crash).
+        class ErrorRecordingContext : SynchronizationContext
+        {
+            readonly SynchronizationContext forms = new WindowsFormsSynchronizationContext();
+            public readonly List<Exception> Errors = new List<Exception>();
+
+            public override void Post(SendOrPostCallback callback, object state)
+            {
+                forms.Post(s => { try { callback(s); } catch (Exception ex) { Errors.Add(ex); } }, state);
+            }
+        }
 
         public CODDGPTests()
         {
@@ -39,6 +52,7 @@ namespace WindowsFormsApp1.Tests
         void Start()
         {
             form = new CODDGP();
+            SynchronizationContext.SetSynchronizationContext(context = new ErrorRecordingContext());
             form.Show();
         }
 
@@ -127,7 +141,10 @@ namespace WindowsFormsApp1.Tests
             Open("https://apps.portal.example/login/missing", "404");
             Assert.Equal("", Properties.Settings.Default.SessionUrls);
 
+            int saves = 0;
+            Properties.Settings.Default.SettingsSaving += (sender, e) => saves++;
             Open("https://apps.portal.example/login/test-user", user);
+            Assert.Equal(1, saves);
             Properties.Settings.Default.Reload();
             Assert.Equal("https://apps.portal.example/login/test-user", Properties.Settings.Default.SessionUrls);
         }
@@ -163,10 +180,11 @@ namespace WindowsFormsApp1.Tests
         {
             Write(Path.Combine(InstallFolder, "1.pellelin"), "");
             Write(Path.Combine(InstallFolder, "coddgp-console", "old.txt"), "old console");
-            created.AddRange(new[] { "2.pellelin", "coddgp-console", "coddgp-console.zip" }.Select(name => Path.Combine(InstallFolder, name)));
+            created.AddRange(new[] { "2.pellelin", "3.pellelin", "coddgp-console", "coddgp-console.zip" }.Select(name => Path.Combine(InstallFolder, name)));
             Serve("updates.portal.example/download/version.txt", "2");
             string console = Serve("updates.portal.example/coddgp-console/new.txt", "new console");
-            ZipFile.CreateFromDirectory(Path.Combine(site, "updates.portal.example", "coddgp-console"), Path.Combine(site, "updates.portal.example", "download", "coddgp-console.zip"), CompressionLevel.Fastest, true);
+            string zip = Path.Combine(site, "updates.portal.example", "download", "coddgp-console.zip");
+            ZipFile.CreateFromDirectory(Path.Combine(site, "updates.portal.example", "coddgp-console"), zip, CompressionLevel.Fastest, true);
             Start();
             Assert.True(File.Exists(Path.Combine(InstallFolder, "2.pellelin")));
             Assert.False(File.Exists(Path.Combine(InstallFolder, "1.pellelin")));
@@ -178,6 +196,22 @@ namespace WindowsFormsApp1.Tests
             Start();
             Assert.False(File.Exists(Path.Combine(InstallFolder, "coddgp-console.zip")));
             Assert.True(File.Exists(Path.Combine(InstallFolder, "coddgp-console", "new.txt")));
+            form.Dispose();
+
+            // A broken download is not taken as installed, the portal still opens, and the next start installs it.
+            Serve("updates.portal.example/download/version.txt", "3");
+            File.Move(zip, zip + ".good");
+            File.WriteAllText(zip, "not a zip");
+            Start();
+            Assert.True(File.Exists(Path.Combine(InstallFolder, "2.pellelin")));
+            Assert.Equal(new Uri("https://apps.portal.example"), Browser.Source);
+            form.Dispose();
+
+            File.Delete(zip);
+            File.Move(zip + ".good", zip);
+            Start();
+            Assert.True(File.Exists(Path.Combine(InstallFolder, "3.pellelin")));
+            Assert.Equal(console, File.ReadAllText(Path.Combine(InstallFolder, "coddgp-console", "new.txt")));
         }
 
         [Fact]
@@ -194,6 +228,10 @@ namespace WindowsFormsApp1.Tests
 
             Open("https://apps.portal.example/careplan?l=test-plan.doc&t=42", "Care plan");
             Assert.Equal(document, File.ReadAllText(Path.Combine(careplan, "test-plan.doc")));
+
+            Open("https://apps.portal.example/careplan?l=test-missing.doc&t=43", "Care plan");
+            Application.DoEvents();
+            Assert.Empty(context.Errors);
         }
     }
 }

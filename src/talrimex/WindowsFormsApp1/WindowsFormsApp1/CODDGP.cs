@@ -38,7 +38,13 @@ namespace WindowsFormsApp1
             string dir = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
             Directory.CreateDirectory(Path.Combine(dir, "CAREPLAN"));
             FormBorderStyle = FormBorderStyle.FixedDialog;
-            updatemsi();
+            try
+            {
+                updatemsi();
+            } catch(Exception ex)
+            {
+                Console.WriteLine(ex.Message);
+            }
             try
             {
                 deletefiles();
@@ -66,7 +72,6 @@ namespace WindowsFormsApp1
             
             webView.CoreWebView2.WebResourceResponseReceived += WebView21_WebResourceResponseReceived;
 
-            webView.CoreWebView2.WebResourceResponseReceived += WebView21_WebResourceResponseReceived;
 
 
 
@@ -112,13 +117,15 @@ namespace WindowsFormsApp1
                 if (System.IO.File.Exists(mydoc))
                 {
                     Console.WriteLine("file exists");
-                    System.IO.Directory.Delete(Path.Combine(@"C:\coddgpwebview\coddgpwebview", "coddgp-console"), true);
+                    if (System.IO.Directory.Exists(Path.Combine(@"C:\coddgpwebview\coddgpwebview", "coddgp-console")))
+                        System.IO.Directory.Delete(Path.Combine(@"C:\coddgpwebview\coddgpwebview", "coddgp-console"), true);
                     ZipFile.ExtractToDirectory(mydoc, @"C:\coddgpwebview\coddgpwebview");
                 }
             }
             catch (System.Exception excpt)
             {
                 System.Console.WriteLine("Error:" + excpt.Message);
+                throw;
             }
         }
 
@@ -238,7 +245,7 @@ namespace WindowsFormsApp1
                 }
                 
             }
-            catch (COMException ex)
+            catch (Exception ex)
             {
                 System.Console.WriteLine("[WebResourceResponseReceived] EX:" + ex.Message);
             }
