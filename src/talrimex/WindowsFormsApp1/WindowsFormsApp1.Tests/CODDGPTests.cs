@@ -52,6 +52,7 @@ namespace WindowsFormsApp1.Tests
         void Start()
         {
             form = new CODDGP();
+            // After the form is made: Mono puts its own context in place when the first control is created.
             SynchronizationContext.SetSynchronizationContext(context = new ErrorRecordingContext());
             form.Show();
         }

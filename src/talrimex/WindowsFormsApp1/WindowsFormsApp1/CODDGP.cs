@@ -114,11 +114,12 @@ namespace WindowsFormsApp1
             {
                 
                 string mydoc = Path.Combine(@"C:\coddgpwebview\coddgpwebview", "coddgp-console.zip");
+                string consoledir = Path.Combine(@"C:\coddgpwebview\coddgpwebview", "coddgp-console");
                 if (System.IO.File.Exists(mydoc))
                 {
                     Console.WriteLine("file exists");
-                    if (System.IO.Directory.Exists(Path.Combine(@"C:\coddgpwebview\coddgpwebview", "coddgp-console")))
-                        System.IO.Directory.Delete(Path.Combine(@"C:\coddgpwebview\coddgpwebview", "coddgp-console"), true);
+                    if (System.IO.Directory.Exists(consoledir))
+                        System.IO.Directory.Delete(consoledir, true);
                     ZipFile.ExtractToDirectory(mydoc, @"C:\coddgpwebview\coddgpwebview");
                 }
             }
