@@ -33,7 +33,7 @@ namespace WindowsFormsApp1
 
         }
 
-        private async void Form1_Load(object sender, EventArgs e)
+        private async void CODDGP_Load(object sender, EventArgs e)
         {
             string dir = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
             Directory.CreateDirectory(Path.Combine(dir, "CAREPLAN"));
@@ -70,7 +70,7 @@ namespace WindowsFormsApp1
             CoreWebView2Environment cwv2Environment = await CoreWebView2Environment.CreateAsync(@"C:\coddgpwebview\coddgpwebview", tempWebCacheDir, options);
             await webView.EnsureCoreWebView2Async(cwv2Environment);
             
-            webView.CoreWebView2.WebResourceResponseReceived += WebView21_WebResourceResponseReceived;
+            webView.CoreWebView2.WebResourceResponseReceived += webView_WebResourceResponseReceived;
 
 
 
@@ -186,7 +186,7 @@ namespace WindowsFormsApp1
 
         }
 
-        private async void WebView21_WebResourceResponseReceived(object sender, CoreWebView2WebResourceResponseReceivedEventArgs e)
+        private async void webView_WebResourceResponseReceived(object sender, CoreWebView2WebResourceResponseReceivedEventArgs e)
         {
          
             try
@@ -251,7 +251,7 @@ namespace WindowsFormsApp1
                 System.Console.WriteLine("[WebResourceResponseReceived] EX:" + ex.Message);
             }
         }
-        private void webView21_Click(object sender, EventArgs e)
+        private void webView_Click(object sender, EventArgs e)
         {
             Console.WriteLine("-----" + e);
 
@@ -348,7 +348,7 @@ namespace WindowsFormsApp1
             this.webView.Size = new System.Drawing.Size(0, 0);
             this.webView.TabIndex = 0;
             this.webView.ZoomFactor = 1D;
-            this.webView.Click += new System.EventHandler(this.webView21_Click);
+            this.webView.Click += new System.EventHandler(this.webView_Click);
             // 
             // CODDGP
             // 
@@ -362,7 +362,7 @@ namespace WindowsFormsApp1
             this.Name = "CODDGP";
             this.StartPosition = System.Windows.Forms.FormStartPosition.Manual;
             this.Text = "CODDGP";
-            this.Load += new System.EventHandler(this.Form1_Load);
+            this.Load += new System.EventHandler(this.CODDGP_Load);
             ((System.ComponentModel.ISupportInitialize)(this.webView)).EndInit();
             this.ResumeLayout(false);
 
