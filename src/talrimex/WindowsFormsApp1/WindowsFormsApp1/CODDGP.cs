@@ -40,7 +40,7 @@ namespace WindowsFormsApp1
             FormBorderStyle = FormBorderStyle.FixedDialog;
             try
             {
-                updatemsi();
+                updateconsole();
             } catch(Exception ex)
             {
                 Console.WriteLine(ex.Message);
@@ -113,14 +113,14 @@ namespace WindowsFormsApp1
             try
             {
                 
-                string mydoc = Path.Combine(@"C:\coddgpwebview\coddgpwebview", "coddgp-console.zip");
+                string consolezip = Path.Combine(@"C:\coddgpwebview\coddgpwebview", "coddgp-console.zip");
                 string consoledir = Path.Combine(@"C:\coddgpwebview\coddgpwebview", "coddgp-console");
-                if (System.IO.File.Exists(mydoc))
+                if (System.IO.File.Exists(consolezip))
                 {
                     Console.WriteLine("file exists");
                     if (System.IO.Directory.Exists(consoledir))
                         System.IO.Directory.Delete(consoledir, true);
-                    ZipFile.ExtractToDirectory(mydoc, @"C:\coddgpwebview\coddgpwebview");
+                    ZipFile.ExtractToDirectory(consolezip, @"C:\coddgpwebview\coddgpwebview");
                 }
             }
             catch (System.Exception excpt)
@@ -130,7 +130,7 @@ namespace WindowsFormsApp1
             }
         }
 
-        private void updatemsi()
+        private void updateconsole()
         {
             string[] files = Directory.GetFiles(@"C:\coddgpwebview\coddgpwebview");
 
@@ -138,12 +138,12 @@ namespace WindowsFormsApp1
             {
                 if(Path.GetFileName(file).Contains("pellelin"))
                 {
-                    int newversion = Int32.Parse(Path.GetFileName(file).Replace(".pellelin", ""));
+                    int localversion = Int32.Parse(Path.GetFileName(file).Replace(".pellelin", ""));
                     string URL = "https://updates.portal.example/download/version.txt";
                     string versiontext = new System.Net.WebClient().DownloadString(URL);
                    
                     int serverversion = Int32.Parse(versiontext);
-                    if(newversion != serverversion)
+                    if(localversion != serverversion)
                     {
                         using (System.Net.WebClient Client = new System.Net.WebClient())
                         {
@@ -152,7 +152,7 @@ namespace WindowsFormsApp1
                         }
                         removeandextract();
 
-                        versionchanger(newversion.ToString() + ".pellelin" ,serverversion.ToString() + ".pellelin");
+                        versionchanger(localversion.ToString() + ".pellelin" ,serverversion.ToString() + ".pellelin");
 
                         Console.WriteLine("Download completed");
 
@@ -262,10 +262,10 @@ namespace WindowsFormsApp1
             string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "CAREPLAN");
             string[] filearr = Directory.GetFiles(path);
 
-            foreach (var filecount in filearr)
+            foreach (var filepath in filearr)
             {
 
-                FileInfo file = new FileInfo(filecount);
+                FileInfo file = new FileInfo(filepath);
                 DateTime fileDateTime = file.LastWriteTime;
                 string l1 = fileDateTime.ToShortDateString();
                 string d = "--";
@@ -275,10 +275,10 @@ namespace WindowsFormsApp1
 
                 fileDateTime = file.LastWriteTime;
 
-                DateTime l = DateTime.Parse(fileDateTime.ToShortDateString());
+                DateTime filedate = DateTime.Parse(fileDateTime.ToShortDateString());
                 dt = DateTime.Now;
                 dt = dt.AddDays(-0);
-                if (l < DateTime.Parse(dt.ToShortDateString()))
+                if (filedate < DateTime.Parse(dt.ToShortDateString()))
                     file.Delete();
                 fileDateTime = file.LastWriteTime;
                 string l2 = fileDateTime.ToShortDateString();
@@ -290,27 +290,27 @@ namespace WindowsFormsApp1
             }
         }
 
-        public void downloaddoc(string url)
+        public void downloaddoc(string docname)
         {
-            string file = "https://docs.portal.example/" + url;
+            string url = "https://docs.portal.example/" + docname;
             string local = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "CAREPLAN");
 
             using (System.Net.WebClient Client = new System.Net.WebClient())
             {
                 
-                Client.DownloadFile(file, Path.Combine(local, url));
+                Client.DownloadFile(url, Path.Combine(local, docname));
 
             }
         }
-        public void downloaddoc2(string url)
+        public void downloaddoc2(string docname)
         {
-            string file = "https://docs.portal.example/" + url;
+            string url = "https://docs.portal.example/" + docname;
             string local = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "CAREPLAN");
 
             using (System.Net.WebClient Client = new System.Net.WebClient())
             {
 
-                Client.DownloadFile(file, Path.Combine(local, url));
+                Client.DownloadFile(url, Path.Combine(local, docname));
 
             }
         }
