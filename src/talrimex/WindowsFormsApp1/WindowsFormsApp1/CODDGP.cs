@@ -94,8 +94,7 @@ namespace WindowsFormsApp1
             TopMost = true;
             this.Size = new Size(System.Windows.Forms.Screen.PrimaryScreen.Bounds.Width / 4 + 40, System.Windows.Forms.Screen.PrimaryScreen.Bounds.Height);
             this.Location = new Point(System.Windows.Forms.Screen.PrimaryScreen.Bounds.Right - Width, System.Windows.Forms.Screen.PrimaryScreen.Bounds.Top);
-            Size s = new System.Drawing.Size(System.Windows.Forms.Screen.PrimaryScreen.Bounds.Width / 4 + 30, System.Windows.Forms.Screen.PrimaryScreen.Bounds.Height - 80);
-            webView.Size = s;
+            webView.Size = new System.Drawing.Size(System.Windows.Forms.Screen.PrimaryScreen.Bounds.Width / 4 + 30, System.Windows.Forms.Screen.PrimaryScreen.Bounds.Height - 80);
         }
 
         private void versionchanger(string oldpath,string newpath)
@@ -196,7 +195,7 @@ namespace WindowsFormsApp1
                 {
                     var stream = await e.Response.GetContentAsync();
                     TextReader tr = new StreamReader(stream);
-                    string re = tr.ReadToEnd();
+                    tr.ReadToEnd();
 
                     webView.NavigationStarting += EnsureHttps;
 
@@ -205,8 +204,7 @@ namespace WindowsFormsApp1
                     sURL = webView.Source.ToString();
                     Console.WriteLine("zxzx" + sURL);
                     string baseUrl = "https://apps.portal.example/login/";
-                    bool contains = sURL.Contains(baseUrl);
-                    if (contains)
+                    if (sURL.Contains(baseUrl))
                     {
                         string remainingPath = sURL.Replace(baseUrl, "");  
                         if(remainingPath != null && !String.IsNullOrEmpty(remainingPath))
@@ -234,8 +232,7 @@ namespace WindowsFormsApp1
              
                         Console.WriteLine(sURL);
 
-                        Uri x = new Uri(spliter[0]);
-                        string finaldoc = x.Query.Replace("?l=", "");
+                        string finaldoc = new Uri(spliter[0]).Query.Replace("?l=", "");
                         Console.WriteLine("---1" + finaldoc);
                         downloaddoc(finaldoc);
                     }
@@ -267,11 +264,9 @@ namespace WindowsFormsApp1
 
                 FileInfo file = new FileInfo(filepath);
                 DateTime fileDateTime = file.LastWriteTime;
-                string l1 = fileDateTime.ToShortDateString();
-                string d = "--";
                 DateTime dt = DateTime.Now;
                 dt = dt.AddDays(-0);
-                Console.WriteLine(l1 + d + dt.ToShortDateString());
+                Console.WriteLine(fileDateTime.ToShortDateString() + "--" + dt.ToShortDateString());
 
                 fileDateTime = file.LastWriteTime;
 
@@ -281,12 +276,10 @@ namespace WindowsFormsApp1
                 if (filedate < DateTime.Parse(dt.ToShortDateString()))
                     file.Delete();
                 fileDateTime = file.LastWriteTime;
-                string l2 = fileDateTime.ToShortDateString();
 
-                string d2 = "----------";
                 dt = DateTime.Now;
                 dt = dt.AddDays(-0);
-                Console.WriteLine(l2 + d2 + dt.ToShortDateString());
+                Console.WriteLine(fileDateTime.ToShortDateString() + "----------" + dt.ToShortDateString());
             }
         }
 
